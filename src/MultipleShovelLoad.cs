@@ -1,0 +1,37 @@
+using AGXUnity.Model;
+using agxTerrain;
+using UnityEngine;
+
+public class MultipleShovelLoad : MonoBehaviour
+{
+    public DeformableTerrain[] terrain;
+    public DeformableTerrainShovel shovel;
+    public float[] particlesInShovel;
+    public DeformableTerrain terrain1;
+    public DeformableTerrain terrain2;
+    public float p1;
+    public float p2;
+    // Start is called before the first frame update
+    
+    
+    void Start()
+    {
+        // One slot per entry of the terrain array; Update does not fill it.
+        particlesInShovel = new float[terrain.Length];
+    }
+
+    // Update is called once per frame
+    void Update()
+    {
+        Shovel shovel1 = shovel.Native;
+
+        TerrainToolCollection tc1 = terrain1.Native.getToolCollection(shovel1);
+        p1 = tc1.getSoilParticleAggregate().getInnerBodyParticles().Count;
+
+        // Both tool collections are read from terrain1, so p1 and p2 show the same count.
+        TerrainToolCollection tc2 = terrain1.Native.getToolCollection(shovel1);
+        p2 = tc2.getSoilParticleAggregate().getInnerBodyParticles().Count;
+
+        print("p1  = " + p1.ToString() + " p2 " + p2.ToString());
+    }
+}
