@@ -1,10 +1,12 @@
+using AGXUnity.Collide;
 using AGXUnity.Model;
 using UnityEngine;
 using VehicleDynamics;
 
 /// <summary>
 /// The scene as a Unity scene file would hold it: two terrains side by side, the vehicle standing on
-/// terrain 2, the deformable terrain manager and the installer that starts it.
+/// terrain 2, the deformable terrain manager and the installer that starts it, a shovel that digs
+/// both terrains and a hopper that takes the particles of terrain 1.
 /// </summary>
 public class ExampleScene
 {
@@ -24,6 +26,16 @@ public class ExampleScene
     public Vehicle Vehicle;
 
     /// <summary>
+    /// The script that prints the shovel's load.
+    /// </summary>
+    public MultipleShovelLoad ShovelLoad;
+
+    /// <summary>
+    /// The hopper's particle detector.
+    /// </summary>
+    public HopperParticlesDetector Hopper;
+
+    /// <summary>
     /// Builds the scene.
     /// </summary>
     public ExampleScene()
@@ -41,6 +53,18 @@ public class ExampleScene
         SceneInstaller installer = new GameObject("SceneInstaller").AddComponent<SceneInstaller>();
         installer.deformableTerrainManager = Manager;
         installer.mainVehicle = Vehicle;
+
+        GameObject shovel = new GameObject("Shovel");
+        ShovelLoad = shovel.AddComponent<MultipleShovelLoad>();
+        ShovelLoad.shovel = shovel.AddComponent<DeformableTerrainShovel>();
+        ShovelLoad.terrain = new[] { Terrain1, Terrain2 };
+        ShovelLoad.terrain1 = Terrain1;
+        ShovelLoad.terrain2 = Terrain2;
+
+        GameObject hopper = new GameObject("Hopper");
+        hopper.AddComponent<Shape>();
+        Hopper = hopper.AddComponent<HopperParticlesDetector>();
+        Hopper.terrain = Terrain1;
     }
 
     /// <summary>

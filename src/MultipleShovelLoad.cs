@@ -16,7 +16,7 @@ public class MultipleShovelLoad : MonoBehaviour
     
     void Start()
     {
-        // One slot per entry of the terrain array; Update does not fill it.
+        // One slot per entry of the terrain array; Update fills it with the particles the shovel carries there.
         particlesInShovel = new float[terrain.Length];
     }
 
@@ -28,9 +28,13 @@ public class MultipleShovelLoad : MonoBehaviour
         TerrainToolCollection tc1 = terrain1.Native.getToolCollection(shovel1);
         p1 = tc1.getSoilParticleAggregate().getInnerBodyParticles().Count;
 
-        // Both tool collections are read from terrain1, so p1 and p2 show the same count.
-        TerrainToolCollection tc2 = terrain1.Native.getToolCollection(shovel1);
+        TerrainToolCollection tc2 = terrain2.Native.getToolCollection(shovel1);
         p2 = tc2.getSoilParticleAggregate().getInnerBodyParticles().Count;
+
+        for (int i = 0; i < terrain.Length; i++)
+        {
+            particlesInShovel[i] = terrain[i].Native.getToolCollection(shovel1).getSoilParticleAggregate().getInnerBodyParticles().Count;
+        }
 
         print("p1  = " + p1.ToString() + " p2 " + p2.ToString());
     }

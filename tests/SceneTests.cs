@@ -1,6 +1,8 @@
 using agx;
 using AGXUnity;
+using AGXUnity.Collide;
 using AGXUnity.Model;
+using agxCollide;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,12 +11,12 @@ using TellaDor.Services;
 using UnityEngine;
 using Xunit;
 
-public class DeformableTerrainManagerTests
+public class SceneTests
 {
     private readonly ExampleScene scene;
     private readonly DeformableTerrainManager manager;
 
-    public DeformableTerrainManagerTests()
+    public SceneTests()
     {
         foreach (Transform transform in UnityEngine.Object.FindObjectsOfType<Transform>())
         {
@@ -149,5 +151,49 @@ public class DeformableTerrainManagerTests
         Assert.Equal(manager.InitialHeights[2], manager.GetTerrainHeights(2));
         manager.ResetAllDeformableTerrainHeights();
         Assert.Equal(new[] { 2, -1 }, resets);
+    }
+
+    [Fact]
+    public void ShovelLoadCountsTheParticlesTheShovelCarriesOnEachTerrain()
+    {
+        foreach ((DeformableTerrain terrain, int count) in new[] { (scene.Terrain1, 1), (scene.Terrain2, 2) })
+        {
+            for (int i = 0; i < count; i++)
+            {
+                terrain.Native.getToolCollection(scene.ShovelLoad.shovel.Native).getSoilParticleAggregate().getInnerBodyParticles().Add(terrain.Native.getSoilSimulationInterface().getGranularBodySystem().createParticle());
+            }
+        }
+
+        ExampleScene.SendToAll("Update");
+
+        Assert.Equal(1, scene.ShovelLoad.p1);
+        Assert.Equal(2, scene.ShovelLoad.p2);
+        Assert.Equal(new float[] { 1, 2 }, scene.ShovelLoad.particlesInShovel);
+    }
+
+    [Fact]
+    public void HopperCountsAndRemovesOnlyTheParticlesThatTouchItsGeometry()
+    {
+        GranularBodySystem particles = scene.Terrain1.Native.getSoilSimulationInterface().getGranularBodySystem();
+        particles.createParticle();
+        particles.createParticle();
+        ParticlePtr[] touching = { particles.createParticle(), particles.createParticle(), particles.createParticle() };
+        ParticlePtr elsewhere = particles.createParticle();
+        Space space = Simulation.Instance.Native.getSpace();
+        Geometry hopper = scene.Hopper.GetComponent<Shape>().NativeGeometry;
+        List<int> counts = new List<int>();
+        scene.Hopper.OnMassVariation += counts.Add;
+
+        space.addParticleGeometryContact(touching[0], hopper);
+        space.addParticleGeometryContact(touching[1], hopper);
+        space.addParticleGeometryContact(elsewhere, new GameObject("Wall").AddComponent<Shape>().GetInitialized<Shape>().NativeGeometry);
+        Simulation.Instance.DoStep();
+        Simulation.Instance.DoStep();
+        space.addParticleGeometryContact(touching[2], hopper);
+        Simulation.Instance.DoStep();
+
+        Assert.Equal(new[] { 1, 2, 3 }, counts);
+        Assert.All(touching, particle => Assert.Null(particles.getParticle(particle.getId())));
+        Assert.Same(elsewhere, particles.getParticle(elsewhere.getId()));
     }
 }
