@@ -23,7 +23,7 @@ namespace UnityEngine
         /// </summary>
         public static T[] FindObjectsOfType<T>() where T : Object
         {
-            return scene.ToList().SelectMany(gameObject => gameObject.components.OfType<T>()).ToArray();
+            return scene.SelectMany(gameObject => gameObject.components.OfType<T>()).ToArray();
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace UnityEngine
         /// </summary>
         public void SendMessage(string methodName)
         {
-            foreach (MonoBehaviour behaviour in components.OfType<MonoBehaviour>().ToList())
+            foreach (MonoBehaviour behaviour in components.OfType<MonoBehaviour>())
             {
                 MethodInfo method = behaviour.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, System.Type.EmptyTypes, null);
                 method?.Invoke(behaviour, null);
