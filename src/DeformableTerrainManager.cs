@@ -46,7 +46,7 @@ public class DeformableTerrainManager : MonoBehaviour
 
     private Dictionary<int, bool> modifyingTerrain = new Dictionary<int, bool>();
 
-    private List<BoxCollider> uvColliders;
+    private List<BoxCollider> uvColliders = new List<BoxCollider>();
     private float resetRaycastMaxDistance = 10f;
     private int resetRaycastHeight;
     private LayerMask terrainMask;
@@ -103,7 +103,7 @@ public class DeformableTerrainManager : MonoBehaviour
         if (vehicleService.MainVehicle != null)
         {
             // Only colliders on the "P_UserVehicle" layer are used for the standing check;
-            // uvColliders stays null until a main vehicle is ready.
+            // uvColliders stays empty until a main vehicle is ready.
             uvColliders = vehicleService.MainVehicle.Model3D.GetComponentsInChildren<BoxCollider>().Where(boxCollider => boxCollider.gameObject.layer == LayerMask.NameToLayer("P_UserVehicle")).ToList();
         }
     }

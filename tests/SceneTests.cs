@@ -18,13 +18,21 @@ public class SceneTests
 
     public SceneTests()
     {
+        scene = NewScene();
+        ExampleScene.SendToAll("Start");
+        manager = scene.Manager;
+    }
+
+    /// <summary>
+    /// Takes every object out of the scene and builds the example scene, not yet started.
+    /// </summary>
+    private static ExampleScene NewScene()
+    {
         foreach (Transform transform in UnityEngine.Object.FindObjectsOfType<Transform>())
         {
             UnityEngine.Object.DestroyImmediate(transform.gameObject);
         }
-        scene = new ExampleScene();
-        ExampleScene.SendToAll("Start");
-        manager = scene.Manager;
+        return new ExampleScene();
     }
 
     /// <summary>
@@ -151,6 +159,14 @@ public class SceneTests
         Assert.Equal(manager.InitialHeights[2], manager.GetTerrainHeights(2));
         manager.ResetAllDeformableTerrainHeights();
         Assert.Equal(new[] { 2, -1 }, resets);
+
+        ExampleScene withoutVehicle = NewScene();
+        UnityEngine.Object.FindObjectsOfType<SceneInstaller>().Single().mainVehicle = null;
+        ExampleScene.SendToAll("Start");
+        withoutVehicle.Manager.OnTerrainReset += resets.Add;
+        withoutVehicle.Manager.ResetDeformableTerrainHeights(2);
+        withoutVehicle.Manager.ResetAllDeformableTerrainHeights();
+        Assert.Equal(new[] { 2, -1, 2, -1 }, resets);
     }
 
     [Fact]
