@@ -674,6 +674,8 @@ public class DeformableTerrainManager : MonoBehaviour
             startIndex += vertexSize;
         }
 
+        // A rented array can be longer than the data, so it is cut to the vertices' size.
+        Array.Resize(ref byteArray, totalSize);
         return byteArray;
     }
 
