@@ -14,9 +14,16 @@ public class HopperParticlesDetector: AGXParticlesDetector
     public override void Initialize()
     {
         base.Initialize();
+        // Taken off first, so a detector initialized again counts each contact once.
+        Simulation.Instance.StepCallbacks.PostStepForward -= CheckParticlesCollisions;
         Simulation.Instance.StepCallbacks.PostStepForward += CheckParticlesCollisions;
         geometryUUID = GetComponent<AGXUnity.Collide.Shape>().GetInitialized<AGXUnity.Collide.Shape>().NativeGeometry.getUuid();
         numOfParticles = 0;
+    }
+
+    void OnDestroy()
+    {
+        Simulation.Instance.StepCallbacks.PostStepForward -= CheckParticlesCollisions;
     }
 
     private void CheckParticlesCollisions()
