@@ -795,7 +795,7 @@ public class DeformableTerrainManager : MonoBehaviour
             modifiedVertices.Add(new TerrainVertex(x, y, height));
         });
 
-        return modifiedVertices.ToList(); ;
+        return modifiedVertices.ToList();
     }
 
     /// <summary>
@@ -824,7 +824,7 @@ public class DeformableTerrainManager : MonoBehaviour
             modifiedVertices.Add(new TerrainVertex(x, y, height));
         }
 
-        return modifiedVertices; ;
+        return modifiedVertices;
     }
 
     /// <summary>
