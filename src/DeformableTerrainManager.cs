@@ -216,10 +216,9 @@ public class DeformableTerrainManager : MonoBehaviour
                 return;
             }
 
-            float convertedHeight = modifiedVertex.height;
             // Each vertex writes its own cell, so parallel writes to the shared array do not
             // collide unless the list holds duplicate indices, in which case the last writer wins.
-            terrainHeights[modifiedVertex.x, modifiedVertex.y] = convertedHeight;
+            terrainHeights[modifiedVertex.x, modifiedVertex.y] = modifiedVertex.height;
         });
 
         // The whole heightmap is written back at once, replacing everything read at the start.
@@ -426,8 +425,7 @@ public class DeformableTerrainManager : MonoBehaviour
         {
             DeformableTerrain sourceTerrain = DeformableTerrains[terrainId];
 
-            // Extract heightmap resolution and scale, used to normalize
-            int resolution = sourceTerrain.TerrainData.heightmapResolution;
+            // Extract heightmap scale, used to normalize
             float scale = sourceTerrain.TerrainData.heightmapScale.y;
 
             foreach (var index in modifiedVerticesVector)
@@ -489,9 +487,8 @@ public class DeformableTerrainManager : MonoBehaviour
             // mirroring, so the mirrored index is always inside the heightmap.
             int row = resolution - terrainVertex.x - 1;
             int column = resolution - terrainVertex.y - 1;
-            float height = terrainVertex.height;
 
-            heightUpdates.Add(new TerrainVertex(row, column, height));
+            heightUpdates.Add(new TerrainVertex(row, column, terrainVertex.height));
         });
 
         // Sequential application of heights to terrain
@@ -536,9 +533,8 @@ public class DeformableTerrainManager : MonoBehaviour
             // terrain is applied flipped.
             int row = resolution - terrainVertex.x - 1;
             int column = resolution - terrainVertex.y - 1;
-            float height = terrainVertex.height;
 
-            heightUpdates.Add(new TerrainVertex(row, column, height));
+            heightUpdates.Add(new TerrainVertex(row, column, terrainVertex.height));
         }
 
         // Sequential application of heights to terrain
@@ -611,7 +607,7 @@ public class DeformableTerrainManager : MonoBehaviour
         int totalSize = modifiedVertices.Count * vertexSize;
 
         // Create the byte[] with the correct size
-        byte[] byteArray = new byte[modifiedVertices.Count * vertexSize];
+        byte[] byteArray = new byte[totalSize];
 
         // Iterate through the modifiedVertices list and convert each value to bytes
         Parallel.For(0, modifiedVertices.Count, (i) =>
@@ -653,7 +649,7 @@ public class DeformableTerrainManager : MonoBehaviour
         int totalSize = modifiedVertices.Count * vertexSize;
 
         // Create the byte[] with the correct size
-        byte[] byteArray = ArrayPool<byte>.Shared.Rent(modifiedVertices.Count * vertexSize);
+        byte[] byteArray = ArrayPool<byte>.Shared.Rent(totalSize);
 
         // Iterate through the modifiedVertices list and convert each value to bytes
         int startIndex = 0;
@@ -842,10 +838,8 @@ public class DeformableTerrainManager : MonoBehaviour
             {
                 // HIGH RAYCAST
                 Vector3 highRaycastOrigin = corner + Vector3.up * resetRaycastHeight;
-                Vector3 raycastDir = Vector3.down;
-                float maxDistance = resetRaycastMaxDistance;
 
-                if(Physics.Raycast(highRaycastOrigin, raycastDir, out RaycastHit hit, maxDistance, terrainMask))
+                if(Physics.Raycast(highRaycastOrigin, Vector3.down, out RaycastHit hit, resetRaycastMaxDistance, terrainMask))
                 {
                     if(hit.collider == terrainCollider)
                     {
